@@ -33,7 +33,8 @@ namespace URL2Fax
         {
             Bitmap oNewBitmap = new Bitmap(OriginalBitmap.Width,
                         OriginalBitmap.Height, PixelFormat.Format32bppArgb);
-            oNewBitmap.SetResolution(OriginalBitmap.HorizontalResolution, OriginalBitmap.VerticalResolution);
+            if (OriginalBitmap.HorizontalResolution > 0 && OriginalBitmap.VerticalResolution > 0)
+                oNewBitmap.SetResolution(OriginalBitmap.HorizontalResolution, OriginalBitmap.VerticalResolution);
             Graphics g = Graphics.FromImage(oNewBitmap);
             g.DrawImageUnscaled(OriginalBitmap, 0, 0);
             g.Dispose();
@@ -71,7 +72,8 @@ namespace URL2Fax
 
 
             Bitmap oMonoBitmap = new Bitmap(oNewBitmap.Width, oNewBitmap.Height, PixelFormat.Format1bppIndexed);
-            oMonoBitmap.SetResolution(oNewBitmap.HorizontalResolution, oNewBitmap.VerticalResolution);
+            if (oNewBitmap.HorizontalResolution > 0 && oNewBitmap.VerticalResolution > 0)
+                oMonoBitmap.SetResolution(oNewBitmap.HorizontalResolution, oNewBitmap.VerticalResolution);
             BitmapData oMonoBitmapData = oMonoBitmap.LockBits(new Rectangle(0, 0, oMonoBitmap.Width, oMonoBitmap.Height), ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
 
             intByteCount = oMonoBitmapData.Stride * oMonoBitmapData.Height;

@@ -51,7 +51,7 @@ namespace URL2Fax
                 oImage = oMonoImage;
 
                 sBitmapFile = sBitmapFile.Replace('\\', '/');
-                sBitmapFile = Environment.GetEnvironmentVariable("TEMP") + @"\" + args[0].Split('/')[args[0].Split('/').Length - 1] + ".tif";
+                sBitmapFile = Path.Combine(Path.GetTempPath(), args[0].Split('/')[args[0].Split('/').Length - 1] + ".tif");
                 
                 // If no TIFF encoder is found, GetEncoderInfo returns null.
                 oImage.Save(sBitmapFile, GetEncoderInfo("image/tiff"), imagingEncoderParameters);
