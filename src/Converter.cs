@@ -22,6 +22,7 @@ namespace URL2Fax
             // the TIFF.
             oConvertedBitmap.SetResolution(196f, 204f);
             MonochromeBitmap = ConvertToMonochrome(oConvertedBitmap);
+            oConvertedBitmap.Dispose();
         }
 
         /// <summary>

@@ -50,8 +50,8 @@ namespace URL2Fax
                 Converter.TranslateImage((Bitmap)bitmaps[0], ref oMonoImage);
                 oImage = oMonoImage;
 
-                sBitmapFile = sBitmapFile.Replace('\\', '/');
-                sBitmapFile = Path.Combine(Path.GetTempPath(), args[0].Split('/')[args[0].Split('/').Length - 1] + ".tif");
+                sBitmapFile = sBitmapFile.Replace('\\', '/').TrimEnd('/');
+                sBitmapFile = Path.Combine(Path.GetTempPath(), string.Join("_", sBitmapFile.Split('/')[sBitmapFile.Split('/').Length - 1].Split(Path.GetInvalidFileNameChars())) + ".tif");
                 
                 // If no TIFF encoder is found, GetEncoderInfo returns null.
                 oImage.Save(sBitmapFile, GetEncoderInfo("image/tiff"), imagingEncoderParameters);

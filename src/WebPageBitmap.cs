@@ -74,6 +74,7 @@ namespace URL2Fax
                 // This copies the region Width x Height of the capture, scaled to fill the whole
                 // ThumbWidth x ThumbHeight bitmap.
                 g.DrawImage(oOriginalBitmap, new Rectangle(0, 0, ThumbWidth, ThumbHeight), 0, 0, Width, Height, GraphicsUnit.Pixel);
+                g.Dispose();
                 oOriginalBitmap.Dispose();
 
                 bitmaps.Add(oNewBitmap);

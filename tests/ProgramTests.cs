@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -70,6 +72,31 @@ namespace URL2Fax.Tests
                     Assert.Equal(Color.White.ToArgb(), ((Bitmap)oTiff).GetPixel(1727, 0).ToArgb());
                 }
             }
+        }
+
+        [Fact]
+        public void CaptureOfUrlEndingInSlashIsNamedForItsFolder()
+        {
+            TcpListener oPortFinder = new TcpListener(IPAddress.Loopback, 0);
+            oPortFinder.Start();
+            int intPort = ((IPEndPoint)oPortFinder.LocalEndpoint).Port;
+            oPortFinder.Stop();
+            string sFolder = Guid.NewGuid().ToString("N"), sOutput, sError;
+            using (HttpListener oListener = new HttpListener())
+            {
+                oListener.Prefixes.Add("http://localhost:" + intPort + "/");
+                oListener.Start();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    HttpListenerContext oContext = oListener.GetContext();
+                    byte[] bPage = File.ReadAllBytes(WritePage());
+                    oContext.Response.OutputStream.Write(bPage, 0, bPage.Length);
+                    oContext.Response.Close();
+                });
+
+                Assert.Equal(0, Run("http://localhost:" + intPort + "/" + sFolder + "/", out sOutput, out sError));
+            }
+            Assert.Equal("Image saved to " + Path.Combine(Path.GetTempPath(), sFolder + ".tif"), sOutput.Trim());
         }
 
         [Fact]
