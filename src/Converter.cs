@@ -110,8 +110,8 @@ namespace URL2Fax
                 btCurrentByteValue = 0;
                 intBit = 128;
                 
-                // bOdd flips every row and bOddTest flips every column. The bBlue test applies
-                // only where at least one of them is true, which gives a patterned dither.
+                // bOdd flips every row and bOddTest flips every column. The bGreenAndRedPass test
+                // applies only where at least one of them is true, which gives a patterned dither.
                 bOdd = !bOdd;
 
                 for (int intColumn = 0; intColumn < intCols; intColumn++)
@@ -124,14 +124,14 @@ namespace URL2Fax
                 
                     // This is true when the byte at offset 0 or offset 1 has its top three bits
                     // set. In 32bpp ARGB those bytes are blue and green.
-                    bool bRed = !((bBytes[intOriginalOffset] & btWhite) != btWhite && (bBytes[intOriginalOffset + 1] & btWhite) != btWhite) || (bBytes[intOriginalOffset] & btWhite) == btWhite;
+                    bool bBlueOrGreenWhite = !((bBytes[intOriginalOffset] & btWhite) != btWhite && (bBytes[intOriginalOffset + 1] & btWhite) != btWhite) || (bBytes[intOriginalOffset] & btWhite) == btWhite;
                     // Offsets 1 and 2 are green and red. The test passes when both contain the
                     // random mask.
-                    bool bBlue = (bBytes[intOriginalOffset + 1] & bBytes[intOriginalOffset + 2] & intRandomSet[intRandomIndex]) == intRandomSet[intRandomIndex];
+                    bool bGreenAndRedPass = (bBytes[intOriginalOffset + 1] & bBytes[intOriginalOffset + 2] & intRandomSet[intRandomIndex]) == intRandomSet[intRandomIndex];
                     // This passes when all three colour channels contain the random mask.
                     bool bCombo = (bBytes[intOriginalOffset] & bBytes[intOriginalOffset + 1] & bBytes[intOriginalOffset + 2] & intRandomSet[intRandomIndex]) == intRandomSet[intRandomIndex];
 
-                    if (bRed || ( bBlue && (bOddTest || bOdd)) || bCombo)
+                    if (bBlueOrGreenWhite || ( bGreenAndRedPass && (bOddTest || bOdd)) || bCombo)
                     {
                         btCurrentByteValue += (byte)intBit;
                     }
@@ -142,7 +142,7 @@ namespace URL2Fax
                     {
                         oMonoBytes[intMonoOffset] = btCurrentByteValue;
                         intMonoOffset++;
-                        btCurrentByteValue = (byte)0;
+                        btCurrentByteValue = 0;
                         intBit = 128;
                     }
                     else
