@@ -53,27 +53,27 @@ namespace URL2Fax
         /// Splits the page into screen-high slices. The page count is ceil(scroll height / client
         /// height), so a body 3000 high with a client height of 1200 gives 3 pages.
         /// </summary>
-        internal ArrayList GetBitmaps(int ThumbWidth, int ThumbHeight)
+        internal ArrayList GetBitmaps(int BitmapWidth, int BitmapHeight)
         {
             ArrayList bitmaps = new ArrayList();
 
-            int PageCount = Convert.ToInt32(Math.Ceiling(((double)WebBrowser.Document.Body.ScrollRectangle.Height / (double)WebBrowser.Document.Body.ClientRectangle.Height)));
+            int PageCount = Convert.ToInt32(Math.Ceiling(((double)WebBrowser.Document.Body.ScrollRectangle.Height / WebBrowser.Document.Body.ClientRectangle.Height)));
 
             for (int intPage = 0; intPage < PageCount; intPage++)
             {
                 // Each page scrolls down one client height. The last slice shows whatever the
                 // browser displays at that scroll offset.
                 WebBrowser.Document.Body.ScrollTop = WebBrowser.Document.Body.ClientRectangle.Height * intPage;
-                Bitmap oOriginalBitmap = new Bitmap(ThumbWidth, ThumbHeight);
-                Rectangle oBitmapRect = new Rectangle(0, 0, ThumbWidth, ThumbHeight);
+                Bitmap oOriginalBitmap = new Bitmap(BitmapWidth, BitmapHeight);
+                Rectangle oBitmapRect = new Rectangle(0, 0, BitmapWidth, BitmapHeight);
                 WebBrowser.DrawToBitmap(oOriginalBitmap, oBitmapRect);
                 
-                Bitmap oNewBitmap = new Bitmap(ThumbWidth, ThumbHeight);
+                Bitmap oNewBitmap = new Bitmap(BitmapWidth, BitmapHeight);
                 Graphics g = System.Drawing.Graphics.FromImage(oNewBitmap);
 
                 // This copies the region Width x Height of the capture, scaled to fill the whole
-                // ThumbWidth x ThumbHeight bitmap.
-                g.DrawImage(oOriginalBitmap, new Rectangle(0, 0, ThumbWidth, ThumbHeight), 0, 0, Width, Height, GraphicsUnit.Pixel);
+                // BitmapWidth x BitmapHeight bitmap.
+                g.DrawImage(oOriginalBitmap, oBitmapRect, 0, 0, Width, Height, GraphicsUnit.Pixel);
                 g.Dispose();
                 oOriginalBitmap.Dispose();
 
